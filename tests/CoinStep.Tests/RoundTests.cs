@@ -61,7 +61,7 @@ namespace CoinStep.Tests
         }
 
         /// <summary>
-        /// Reads output lines until one matches, returning the lines read before it.
+        /// Reads output lines until one matches, returning all lines read, the matching one last.
         /// </summary>
         private string[] ReadUntil(Func<string, bool> match, TimeSpan timeout)
         {
