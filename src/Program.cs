@@ -216,7 +216,7 @@ namespace CoinStep
                 DX.DrawString(50, 100, "ハイスコア更新！", _black, _white);
                 DX.DrawString(50, 200, "名前を入力してください", _black, _white);
 
-                var name = new StringBuilder();
+                var name = new StringBuilder(20);
                 DX.KeyInputString(100, 250, (ulong)20, name, DX.FALSE);
 
                 // Adding one line, sorting and dropping the last keeps the list at three entries.

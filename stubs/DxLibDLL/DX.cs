@@ -69,7 +69,10 @@ namespace DxLibDLL
         public static int KeyInputString(int x, int y, ulong CharMaxLength, StringBuilder StrBuffer, int CancelValidFlag)
         {
             if (!_lines.TryTake(out var line, Timeout.Infinite)) { Environment.Exit(0); }
-            StrBuffer.Append(line.Length > (int)CharMaxLength ? line.Substring(0, (int)CharMaxLength) : line);
+            // The native side writes into a buffer of the StringBuilder's Capacity, and no more than
+            // that is copied back.
+            var length = Math.Min((int)CharMaxLength, StrBuffer.Capacity);
+            StrBuffer.Append(line.Length > length ? line.Substring(0, length) : line);
             return 0;
         }
 

@@ -104,14 +104,15 @@ namespace CoinStep.Tests
             ReadUntil(x => x == KEY_PROMPT, STEP_TIMEOUT);
             Type("");
             ReadUntil(x => x == "名前を入力してください", STEP_TIMEOUT);
-            Type("Tester");
+            // A name of the full 20 characters that the game takes.
+            Type("CoinCollectorChampio");
             ReadUntil(x => x == "これまでのハイスコア", STEP_TIMEOUT);
             var ranking = ReadUntil(x => x == KEY_PROMPT, STEP_TIMEOUT).SkipLast(1).ToArray();
 
             var saved = File.ReadAllLines(Path.Combine(_folder, "best.txt"));
             Assert.Equal(saved, ranking);
             Assert.Equal(3, saved.Length);
-            Assert.Matches($"^{coins},.+,Tester$", saved[0]);
+            Assert.Matches($"^{coins},.+,CoinCollectorChampio$", saved[0]);
             Assert.True(coins > 0);
             Assert.Equal(saved.OrderByDescending(x => int.Parse(x.Split(',')[0])), saved);
 
