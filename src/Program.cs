@@ -149,6 +149,8 @@ namespace CoinStep
         /// </summary>
         private static void Loop()
         {
+            //結果画面の後は裏画面に戻す
+            DX.SetDrawScreen(DX.DX_SCREEN_BACK);
             Start();
             _stopwatch = new Stopwatch();
             _stopwatch.Start();
