@@ -130,6 +130,8 @@ namespace CoinStep
             //プレイヤーの初期位置はy = 0
             _playerY = 0;
             _playerYBase = 0;
+            _gravity = 0;
+            _isTop = true;
             //得点はリセット
             _coinNum = 0;
             //移動距離もリセット
