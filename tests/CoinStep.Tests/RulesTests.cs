@@ -34,8 +34,6 @@ namespace CoinStep.Tests
         {
             Call("Start");
             Set("_playerY", STANDING_Y);
-            Set("_gravity", 0);
-            Set("_isTop", true);
         }
 
         private static void Call(string name, params object[] args)
