@@ -221,7 +221,7 @@ namespace CoinStep
                 DX.DrawString(50, 200, "名前を入力してください", _black, _white);
 
                 var name = new StringBuilder(20);
-                DX.KeyInputString(100, 250, (ulong)20, name, DX.FALSE);
+                DX.KeyInputString(100, 250, 20, name, DX.FALSE);
 
                 // Adding one line, sorting and dropping the last keeps the list at three entries.
                 // A name containing a comma does not change the score field, since only field 0 is
