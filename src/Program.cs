@@ -337,12 +337,12 @@ namespace CoinStep
         }
 
         /// <summary>
-        /// isSkip true means this frame advances the terrain and the animation frames; count is the
+        /// isMoved true means this frame advances the terrain and the animation frames; count is the
         /// scroll offset in pixels (0 to 31).
         /// </summary>
-        private static void Draw(int count, bool isSkip = true)
+        private static void Draw(int count, bool isMoved = true)
         {
-            if (isSkip)
+            if (isMoved)
             {
                 PlaceFloor();
                 PlaceCoin();
