@@ -508,11 +508,11 @@ namespace CoinStep
         }
 
         /// <summary>
-        /// Draws at a fixed width of TILE; y2 is the height and may be negative to flip the image.
+        /// Draws at a fixed width of TILE; height may be negative to flip the image.
         /// </summary>
-        private static void DrawEXGraph(int x, int y1, int y2, int GrHandle, int TransFlag = DX.TRUE)
+        private static void DrawEXGraph(int x, int y, int height, int GrHandle, int TransFlag = DX.TRUE)
         {
-            DX.DrawExtendGraph(x, y1, x + TILE, y1 + y2, GrHandle, TransFlag);
+            DX.DrawExtendGraph(x, y, x + TILE, y + height, GrHandle, TransFlag);
         }
     }
 }
