@@ -425,34 +425,34 @@ namespace CoinStep
 
             var rnd = random.Next(10);
 
-            switch (_heightFloor[_heightCoin.Length - 2])
+            switch (_heightFloor[_heightFloor.Length - 2])
             {
                 case 0:
-                    if (rnd <= 8) { _heightFloor[_heightCoin.Length - 1] = 0; }
-                    else { _heightFloor[_heightCoin.Length - 1] = 1; }
+                    if (rnd <= 8) { _heightFloor[_heightFloor.Length - 1] = 0; }
+                    else { _heightFloor[_heightFloor.Length - 1] = 1; }
                     break;
                 case 1:
-                    if (rnd <= 8) { _heightFloor[_heightCoin.Length - 1] = 2; }
-                    else { _heightFloor[_heightCoin.Length - 1] = 3; }
+                    if (rnd <= 8) { _heightFloor[_heightFloor.Length - 1] = 2; }
+                    else { _heightFloor[_heightFloor.Length - 1] = 3; }
                     break;
                 case -1:
-                    _heightFloor[_heightCoin.Length - 1] = 0;
+                    _heightFloor[_heightFloor.Length - 1] = 0;
                     break;
                 case 2:
-                    if (rnd <= 7) { _heightFloor[_heightCoin.Length - 1] = 2; }
-                    else if (rnd <= 8) { _heightFloor[_heightCoin.Length - 1] = -1; }
-                    else { _heightFloor[_heightCoin.Length - 1] = 3; }
+                    if (rnd <= 7) { _heightFloor[_heightFloor.Length - 1] = 2; }
+                    else if (rnd <= 8) { _heightFloor[_heightFloor.Length - 1] = -1; }
+                    else { _heightFloor[_heightFloor.Length - 1] = 3; }
                     break;
                 case 3:
-                    _heightFloor[_heightCoin.Length - 1] = 4;
+                    _heightFloor[_heightFloor.Length - 1] = 4;
                     break;
                 case -3:
-                    if (rnd <= 8) { _heightFloor[_heightCoin.Length - 1] = 2; }
-                    else { _heightFloor[_heightCoin.Length - 1] = -1; }
+                    if (rnd <= 8) { _heightFloor[_heightFloor.Length - 1] = 2; }
+                    else { _heightFloor[_heightFloor.Length - 1] = -1; }
                     break;
                 case 4:
-                    if (rnd <= 8) { _heightFloor[_heightCoin.Length - 1] = 4; }
-                    else { _heightFloor[_heightCoin.Length - 1] = -3; }
+                    if (rnd <= 8) { _heightFloor[_heightFloor.Length - 1] = 4; }
+                    else { _heightFloor[_heightFloor.Length - 1] = -3; }
                     break;
                 default:
                     throw new InvalidOperationException();
